@@ -33,6 +33,8 @@ namespace O365VoicemailExport.Tests
                 Directory.CreateDirectory(dir.Replace(BuiltApp, App));
             foreach (var file in Directory.GetFiles(BuiltApp, "*", SearchOption.AllDirectories))
                 File.Copy(file, file.Replace(BuiltApp, App));
+            if (Directory.Exists(Path.Combine(App, "logs")))
+                Directory.Delete(Path.Combine(App, "logs"), true); // left by a run from the build folder
             if (firstRunDone)
                 File.WriteAllText(FirstRunFile, "First Run File check");
             TestTenant.WriteTo(Root);
