@@ -40,6 +40,13 @@ namespace O365VoicemailExport.Tests
             TestTenant.WriteTo(Root);
         }
 
+        /// <summary>Writes a file, such as a CSV of addresses, into the program's working directory.</summary>
+        public AppRun With(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(Root, name), text);
+            return this;
+        }
+
         /// <summary>A file the export wrote, by its Windows path below C:\export\.</summary>
         public string Exported(string windowsPath)
         {

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace O365VoicemailExport.Tests
@@ -11,9 +10,7 @@ namespace O365VoicemailExport.Tests
         [InlineData(TestTenant.Login + " -f names.csv", "csv file does not contain a column named 'smtpaddress'")]
         public void ABadCommandLineIsRefused(string arguments, string message)
         {
-            var app = new AppRun();
-            File.WriteAllText(Path.Combine(app.Root, "names.csv"), "name,address\nA,alice@test.onmicrosoft.com\n");
-            app.Run(arguments, "");
+            var app = new AppRun().With("names.csv", "name,address\nA,alice@test.onmicrosoft.com\n").Run(arguments, "");
 
             Assert.Contains(message, app.Output);
             Assert.Contains("Press any key to exit", app.Output);

@@ -10,9 +10,7 @@ namespace O365VoicemailExport.Tests
 
         private static AppRun RunWithAnUnknownAddress(string debug)
         {
-            var app = new AppRun();
-            System.IO.File.WriteAllText(System.IO.Path.Combine(app.Root, "pick.csv"), "smtpaddress\nnobody@test.onmicrosoft.com\nalice@test.onmicrosoft.com\n");
-            return app.Run(debug + Arguments);
+            return new AppRun().With("pick.csv", "smtpaddress\nnobody@test.onmicrosoft.com\nalice@test.onmicrosoft.com\n").Run(debug + Arguments);
         }
 
         [Fact]

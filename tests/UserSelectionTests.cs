@@ -36,9 +36,8 @@ namespace O365VoicemailExport.Tests
         [InlineData("-o ", false)]
         public void UsersFromACsvFileSkipUnknownAddresses(string umOnly, bool unknownIsAnError)
         {
-            var app = new AppRun();
-            File.WriteAllText(Path.Combine(app.Root, "pick.csv"), "name,SmtpAddress\nA,nobody@test.onmicrosoft.com\nB,bob@test.onmicrosoft.com\n");
-            app.Run(umOnly + "-f pick.csv" + UsersOnly);
+            var app = new AppRun().With("pick.csv", "name,SmtpAddress\nA,nobody@test.onmicrosoft.com\nB,bob@test.onmicrosoft.com\n")
+                .Run(umOnly + "-f pick.csv" + UsersOnly);
 
             Assert.Equal(1, UsersExported(app));
             Assert.True(File.Exists(app.Exported("users\\bob\\bob.json")));
