@@ -1,14 +1,29 @@
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace O365VoicemailExport.Tests
 {
     public class SetupTests
     {
+        private const string WinRmClient = @"SOFTWARE\Policies\Microsoft\Windows\WinRM\Client";
+
         [Fact]
         public void AFirstRunChecksTheInstallsAndMarksTheProgramAsRun()
         {
-            var app = new AppRun(firstRunDone: false).Run("");
+            // Mono's registry stands in for Windows' own.
+            using (var key = Registry.LocalMachine.CreateSubKey(WinRmClient))
+                key.SetValue("AllowBasic", 0);
+            AppRun app;
+            try
+            {
+                app = new AppRun(firstRunDone: false).Run("");
+                Assert.Equal(1, Registry.LocalMachine.OpenSubKey(WinRmClient).GetValue("AllowBasic"));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(WinRmClient);
+            }
 
             Assert.Contains("Checking for WinRM client allowbasic setting in the registry", app.Log);
             Assert.Contains("running powershell: Set-ExecutionPolicy RemoteSigned", app.Log);
