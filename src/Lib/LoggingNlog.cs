@@ -59,9 +59,9 @@ namespace O365VoicemailExport.Lib
         {
             if (pIncludeTimestamp)
             {
-                // Thread IDs are padded to three digits and hh is the 12-hour hour, so thread 7 at
-                // 14:05:09 gives "[Thread 007]" and a time of "02:05:09".
-                pLogString = string.Format("[Thread {0:000}], [{1:yy/MM/dd hh:mm:ss}], {2}",
+                // Thread IDs are padded to three digits and HH is the 24-hour hour, so thread 7 at
+                // 14:05:09 gives "[Thread 007]" and a time of "14:05:09".
+                pLogString = string.Format("[Thread {0:000}], [{1:yy/MM/dd HH:mm:ss}], {2}",
                     Thread.CurrentThread.ManagedThreadId,
                     DateTime.Now,
                     pLogString);
@@ -236,9 +236,8 @@ namespace O365VoicemailExport.Lib
 
         public void LogMethodExit(string pMethodName, object pClass)
         {
-            // Only GetType is used here, so a string pClass logs as "String", unlike in
-            // LogMethodEntry.
-            Debug(string.Format("[DEBUG] exiting {0} on {1}", pMethodName, pClass.GetType().Name));
+            // As in LogMethodEntry, a string pClass is used as the class name itself.
+            Debug(string.Format("[DEBUG] exiting {0} on {1}", pMethodName, pClass is string ? pClass.ToString() : pClass.GetType().Name));
         }
 
     }
