@@ -1300,7 +1300,6 @@ namespace O365VoicemailExport
             Log.Info("    running powershell: " + psCmdString, false);
             _powerShellAdInstance.AddScript(psCmdString);
             var psCmdOutputList = _powerShellAdInstance.Invoke();
-            _powerShellAdInstance.Streams.Error.Clear();
             LogPsOutput(psCmdOutputList);
 
             if (_powerShellAdInstance.Streams.Error.Count > 0)

@@ -59,6 +59,7 @@ namespace O365VoicemailExport.Tests
             var app = new AppRun().Run("", "-b 'C:\\export' -n " + TestTenant.Admin + " -p wrong");
 
             Assert.Matches("ERROR .*Errors:Authentication Error", app.Log);
+            Assert.Matches(@"running powershell: Get-MsolUser .*\r?\nERROR .*Errors: ", app.Log);
             Assert.Matches(@"Complete\. [1-9]\d* errors", app.Log);
             Assert.DoesNotContain("(error): ", app.Log);
             Assert.Equal(0, UsersExported(app));
