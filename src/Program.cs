@@ -702,11 +702,14 @@ namespace O365VoicemailExport
 
                         tempPerson.Members = new List<DistributionListMember>();
                         
-                        var dl = _service.ExpandGroup(tempPerson.EmailAddress);
-                        foreach (var em in dl.Members)
+                        if (!string.IsNullOrEmpty(tempPerson.EmailAddress))
                         {
-                            var dlMember = new DistributionListMember { Address = em.Address, DisplayName = em.Name, MailboxType = em.MailboxType.ToString() };
-                            tempPerson.Members.Add(dlMember);
+                            var dl = _service.ExpandGroup(tempPerson.EmailAddress);
+                            foreach (var em in dl.Members)
+                            {
+                                var dlMember = new DistributionListMember { Address = em.Address, DisplayName = em.Name, MailboxType = em.MailboxType.ToString() };
+                                tempPerson.Members.Add(dlMember);
+                            }
                         }
 
                         distributionListArray.Add(tempPerson);

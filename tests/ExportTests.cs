@@ -53,7 +53,9 @@ namespace O365VoicemailExport.Tests
             Assert.Equal(new[] { "Mailbox", "Contact", "PublicGroup", "OneOff" }, members.Select(m => (string)m["MailboxType"]));
             Assert.Equal("Carol Chen", (string)members[1]["DisplayName"]);
             Assert.Equal("bob@test.onmicrosoft.com", (string)Json("distributionlists\\support@test.onmicrosoft.com.json")["Members"][0]["Address"]);
-            Assert.Equal(3, File.ReadAllLines(_app.Exported("DistributionLists.csv")).Length);
+            var csv = File.ReadAllLines(_app.Exported("DistributionLists.csv"));
+            Assert.Equal(4, csv.Length);
+            Assert.Contains(csv, line => line.Contains("Staff Security")); // a group without an address is listed, not expanded
         }
 
         [Fact]

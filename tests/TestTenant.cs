@@ -1,7 +1,7 @@
 /*
  * Writes the tests' own tenant data file (see ../shared/tenant-format.md) with its greeting and
  * voicemail files: alice and bob are UM users, dave has no usage location, erin is not licensed
- * and frank is blocked; two lists, one contact.
+ * and frank is blocked; two lists, a group with no address, one contact.
  */
 using System.IO;
 using Newtonsoft.Json;
@@ -48,7 +48,8 @@ namespace O365VoicemailExport.Tests
                     new { EmailAddress = "sales@test.onmicrosoft.com", DisplayName = "Sales", Description = "", IsSystem = false,
                           Members = new[] { "alice@test.onmicrosoft.com", "carol@partner.example", "support@test.onmicrosoft.com", "someone@elsewhere.example" } },
                     new { EmailAddress = "support@test.onmicrosoft.com", DisplayName = "Support", Description = "", IsSystem = false,
-                          Members = new[] { "bob@test.onmicrosoft.com" } }
+                          Members = new[] { "bob@test.onmicrosoft.com" } },
+                    new { EmailAddress = (string)null, DisplayName = "Staff Security", Description = "", IsSystem = false, Members = new[] { "alice@test.onmicrosoft.com" } }
                 },
                 Contacts = new[] { new { WindowsEmailAddress = "carol@partner.example", DisplayName = "Carol Chen", FirstName = "Carol", LastName = "Chen", Company = "Partner" } }
             };

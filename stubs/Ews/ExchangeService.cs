@@ -95,8 +95,11 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public TraceFlags TraceFlags { get; set; }
 
+        // A blank address is refused before any request, as a group without an address can't be named.
         public ExpandGroupResults ExpandGroup(string address)
         {
+            if (string.IsNullOrEmpty(address))
+                throw new ArgumentException("The group address is null or empty.", "address");
             Begin("ExpandGroup", false, new XElement("Group", address));
             var group = Find("Groups", address, "EmailAddress");
             if (group == null)
