@@ -862,7 +862,7 @@ namespace O365VoicemailExport
                     _service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, u.SignInName);
 
                     //find or create a search folder for messages sent/received in the period specified from command line
-                    var isNewFolder = true;
+                    var isNewFolder = false;
                     var folderSearchFilter = new SearchFilter.IsEqualTo(FolderSchema.DisplayName, searchFolderDisplayName);
                     var emailSearchFolder = GetFolder(_service, folderSearchFilter, WellKnownFolderName.SearchFolders) as SearchFolder;
 
@@ -878,14 +878,14 @@ namespace O365VoicemailExport
                     if (emailSearchFolder == null)
                     {
                         emailSearchFolder = new SearchFolder(_service);
-                        isNewFolder = false;
+                        isNewFolder = true;
                     }
 
                     //set the scope of the search and what folders to search
                     emailSearchFolder.SearchParameters.RootFolderIds.Add(WellKnownFolderName.VoiceMail);
                     emailSearchFolder.SearchParameters.Traversal = SearchFolderTraversal.Shallow;
                     emailSearchFolder.SearchParameters.SearchFilter = searchFilters;
-                    if (isNewFolder) emailSearchFolder.Update();
+                    if (!isNewFolder) emailSearchFolder.Update();
                     else
                     {
                         emailSearchFolder.DisplayName = searchFolderDisplayName;
