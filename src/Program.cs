@@ -28,7 +28,7 @@ namespace O365VoicemailExport
         internal static int MaxReturns = 0;
         private static PowerShell _powerShellAdInstance;
         private static PowerShell _powerShellExchangeInstance;
-        internal static string RootExportDirecotry;
+        internal static string RootExportDirectory;
         internal static bool IncludeContacts;
         internal static bool IncludeDistributionLists;
         internal static bool IncludeVoiceMessages;
@@ -59,7 +59,7 @@ namespace O365VoicemailExport
                 Console.ReadKey();
                 return;
             }
-            RootExportDirecotry = RootExportDirecotry.TrimEnd(new[] {'\\'}) + "\\";
+            RootExportDirectory = RootExportDirectory.TrimEnd(new[] {'\\'}) + "\\";
 
             LogCliOptions();
 
@@ -222,7 +222,7 @@ namespace O365VoicemailExport
                 return false;
             }
 
-            if (!RootExportDirecotry.Contains(":\\"))
+            if (!RootExportDirectory.Contains(":\\"))
             {
                 Log.Error("Invalid path. Target path must be a fully qualified path including drive name.");
                 return false;
@@ -234,15 +234,15 @@ namespace O365VoicemailExport
                 return false;
             }
 
-            if (!Directory.Exists(RootExportDirecotry))
+            if (!Directory.Exists(RootExportDirectory))
             {
                 try
                 {
-                    Directory.CreateDirectory(RootExportDirecotry);
+                    Directory.CreateDirectory(RootExportDirectory);
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("Invalid directory path passed:" + RootExportDirecotry + ", error=" + ex.Message);
+                    Log.Error("Invalid directory path passed:" + RootExportDirectory + ", error=" + ex.Message);
                     return false;
                 }
             }
@@ -290,7 +290,7 @@ namespace O365VoicemailExport
         {
             Log.Info("Selected command options:");
             Log.Info($"               Debug mode={Log.DebugMode}");
-            Log.Info($"            Target folder={RootExportDirecotry}");
+            Log.Info($"            Target folder={RootExportDirectory}");
             Log.Info($"            Login account={LoginName}");
             Log.Info($"         Include contacts={IncludeContacts}");
             Log.Info($"            Include lists={IncludeDistributionLists}");
@@ -353,7 +353,7 @@ namespace O365VoicemailExport
                 .SetDefault(false)
                 .WithDescription("Run scripts to grant admin user impersonation rights in Exchange - only needs to be run once. Defaults to false.");
 
-            CliParser.Setup<string>('b', "BackupTarget").Callback(val => RootExportDirecotry = val).Required()
+            CliParser.Setup<string>('b', "BackupTarget").Callback(val => RootExportDirectory = val).Required()
                 .WithDescription("Backup folder for items to be stored in, full path");
             CliParser.Setup<string>('n', "LoginName").Callback(val => LoginName = val).Required()
                 .WithDescription("User name to log into o365 as (usually a full email address)");
@@ -722,18 +722,18 @@ namespace O365VoicemailExport
 
         private static void DumpDistributionLists()
         {
-            if (!Directory.Exists(RootExportDirecotry + "distributionlists"))
-                Directory.CreateDirectory(RootExportDirecotry + "distributionlists");
+            if (!Directory.Exists(RootExportDirectory + "distributionlists"))
+                Directory.CreateDirectory(RootExportDirectory + "distributionlists");
 
             foreach (var d in _distributionLists)
             {
-                File.WriteAllText(RootExportDirecotry + "distributionlists\\" + d.EmailAddress + ".json", JsonConvert.SerializeObject(d, Newtonsoft.Json.Formatting.Indented));
+                File.WriteAllText(RootExportDirectory + "distributionlists\\" + d.EmailAddress + ".json", JsonConvert.SerializeObject(d, Newtonsoft.Json.Formatting.Indented));
             }
         }
 
         private static void ExportDistributionListsToCsv()
         {
-            var fp = RootExportDirecotry + "DistributionLists.csv";
+            var fp = RootExportDirectory + "DistributionLists.csv";
             if (File.Exists(fp))
             {
                 try
@@ -806,14 +806,14 @@ namespace O365VoicemailExport
                     voiceFileName = pUser.Alias + "_" + itemObj.ItemClass.Split('.').Last() + "_Unknown.wav";
                 }
 
-                if (!Directory.Exists(RootExportDirecotry + "users"))
-                    Directory.CreateDirectory(RootExportDirecotry + "users");
+                if (!Directory.Exists(RootExportDirectory + "users"))
+                    Directory.CreateDirectory(RootExportDirectory + "users");
 
-                if (!Directory.Exists(RootExportDirecotry + "users\\" + pUser.Alias))
-                    Directory.CreateDirectory(RootExportDirecotry + "users\\" + pUser.Alias);
+                if (!Directory.Exists(RootExportDirectory + "users\\" + pUser.Alias))
+                    Directory.CreateDirectory(RootExportDirectory + "users\\" + pUser.Alias);
 
-                Log.Info("    Writing greeting to:" + RootExportDirecotry + "users\\" + pUser.Alias + "\\" + voiceFileName, false);
-                File.WriteAllBytes(RootExportDirecotry + "users\\" + pUser.Alias + "\\" + voiceFileName, (byte[])itemObj.ExtendedProperties.First().Value);
+                Log.Info("    Writing greeting to:" + RootExportDirectory + "users\\" + pUser.Alias + "\\" + voiceFileName, false);
+                File.WriteAllBytes(RootExportDirectory + "users\\" + pUser.Alias + "\\" + voiceFileName, (byte[])itemObj.ExtendedProperties.First().Value);
             }
 
         }
@@ -897,12 +897,12 @@ namespace O365VoicemailExport
 
                     Log.Info($"Exporting for: {u.Alias}, message count={emailSearchFolder.TotalCount}");
 
-                    if (!Directory.Exists(RootExportDirecotry + "users\\" + u.Alias + "\\messages"))
-                        Directory.CreateDirectory(RootExportDirecotry + "users\\" + u.Alias + "\\messages");
+                    if (!Directory.Exists(RootExportDirectory + "users\\" + u.Alias + "\\messages"))
+                        Directory.CreateDirectory(RootExportDirectory + "users\\" + u.Alias + "\\messages");
 
                     UpdateConsoleTitle("Export Messages", recordNumber, _mailboxes.Count);
 
-                    ExportEmailMessages(emailSearchFolder, RootExportDirecotry + "users\\" + u.Alias + "\\messages");
+                    ExportEmailMessages(emailSearchFolder, RootExportDirectory + "users\\" + u.Alias + "\\messages");
                 }
                 catch (Exception e)
                 {
@@ -1023,17 +1023,17 @@ namespace O365VoicemailExport
 
         private static void DumpContacts()
         {
-            if(!Directory.Exists(RootExportDirecotry + "contacts"))
-                Directory.CreateDirectory(RootExportDirecotry + "contacts");
+            if(!Directory.Exists(RootExportDirectory + "contacts"))
+                Directory.CreateDirectory(RootExportDirectory + "contacts");
 
             foreach (var c in _contacts)
             {
-                File.WriteAllText(RootExportDirecotry + "contacts\\" + c.WindowsEmailAddress + ".json", JsonConvert.SerializeObject(c, Newtonsoft.Json.Formatting.Indented));
+                File.WriteAllText(RootExportDirectory + "contacts\\" + c.WindowsEmailAddress + ".json", JsonConvert.SerializeObject(c, Newtonsoft.Json.Formatting.Indented));
             }
         }
         private static void ExportContactsToCsv()
         {
-            var fp = RootExportDirecotry + "Contacts.csv";
+            var fp = RootExportDirectory + "Contacts.csv";
             if (File.Exists(fp))
             {
                 try
@@ -1352,21 +1352,21 @@ namespace O365VoicemailExport
 
         private static void DumpUsers()
         {
-            if(!Directory.Exists(RootExportDirecotry + "users"))
-                Directory.CreateDirectory(RootExportDirecotry + "users");
+            if(!Directory.Exists(RootExportDirectory + "users"))
+                Directory.CreateDirectory(RootExportDirectory + "users");
 
             foreach (var u in _mailboxes)
             {
-                if (!Directory.Exists(RootExportDirecotry + "users\\" + u.Alias))
-                    Directory.CreateDirectory(RootExportDirecotry + "users\\" + u.Alias);
+                if (!Directory.Exists(RootExportDirectory + "users\\" + u.Alias))
+                    Directory.CreateDirectory(RootExportDirectory + "users\\" + u.Alias);
 
-                File.WriteAllText(RootExportDirecotry + "users\\" + u.Alias + "\\" + u.Alias + ".json", JsonConvert.SerializeObject(u, Newtonsoft.Json.Formatting.Indented));
+                File.WriteAllText(RootExportDirectory + "users\\" + u.Alias + "\\" + u.Alias + ".json", JsonConvert.SerializeObject(u, Newtonsoft.Json.Formatting.Indented));
             }
         }
 
         private static void ExportUsersToCsv()
         {
-            var fp = RootExportDirecotry + "Users.csv";
+            var fp = RootExportDirectory + "Users.csv";
             if (File.Exists(fp))
             {
                 try
@@ -1505,10 +1505,10 @@ namespace O365VoicemailExport
 
                     if (carList.Count > 0)
                     {
-                        if (!Directory.Exists(RootExportDirecotry + "users\\" + u.Alias))
-                            Directory.CreateDirectory(RootExportDirecotry + "users\\" + u.Alias);
+                        if (!Directory.Exists(RootExportDirectory + "users\\" + u.Alias))
+                            Directory.CreateDirectory(RootExportDirectory + "users\\" + u.Alias);
 
-                        File.WriteAllText(RootExportDirecotry + "users\\" + u.Alias + "\\" + u.Alias + "_CallAnswerRules.json", JsonConvert.SerializeObject(carList, Newtonsoft.Json.Formatting.Indented));
+                        File.WriteAllText(RootExportDirectory + "users\\" + u.Alias + "\\" + u.Alias + "_CallAnswerRules.json", JsonConvert.SerializeObject(carList, Newtonsoft.Json.Formatting.Indented));
                     }
                 }
                 catch (Exception e)
