@@ -11,10 +11,10 @@ namespace O365VoicemailExport.Lib
 
         public void Trace(string traceType, string traceMessage)
         {
-            CreateXMLTextFile(traceType, traceMessage);
+            WriteTraceToLog(traceType, traceMessage);
         }
 
-        private void CreateXMLTextFile(string traceType, string traceContent)
+        private void WriteTraceToLog(string traceType, string traceContent)
         {
             Program.Log.Debug("[DEBUG] EWS trace output (" + traceType + "):");
 
