@@ -698,21 +698,21 @@ namespace O365VoicemailExport
                     {
                         var jsonString = JsonConvert.SerializeObject(psObj.Properties.ToDictionary(k => k.Name, v => v.Value));
 
-                        var tempPerson = JsonConvert.DeserializeObject<DistributionList>(jsonString);
+                        var tempList = JsonConvert.DeserializeObject<DistributionList>(jsonString);
 
-                        tempPerson.Members = new List<DistributionListMember>();
+                        tempList.Members = new List<DistributionListMember>();
                         
-                        if (!string.IsNullOrEmpty(tempPerson.EmailAddress))
+                        if (!string.IsNullOrEmpty(tempList.EmailAddress))
                         {
-                            var dl = _service.ExpandGroup(tempPerson.EmailAddress);
+                            var dl = _service.ExpandGroup(tempList.EmailAddress);
                             foreach (var em in dl.Members)
                             {
                                 var dlMember = new DistributionListMember { Address = em.Address, DisplayName = em.Name, MailboxType = em.MailboxType.ToString() };
-                                tempPerson.Members.Add(dlMember);
+                                tempList.Members.Add(dlMember);
                             }
                         }
 
-                        distributionListArray.Add(tempPerson);
+                        distributionListArray.Add(tempList);
                     }
                 }
             }
