@@ -399,10 +399,10 @@ namespace O365VoicemailExport
                     if (key != null)
                     {
                         var currentValue = key.GetValue("AllowBasic");
-                        int o;
-                        if (currentValue != null && int.TryParse(currentValue.ToString(), out o))
+                        int allowBasic;
+                        if (currentValue != null && int.TryParse(currentValue.ToString(), out allowBasic))
                         {
-                            if (o == 0)
+                            if (allowBasic == 0)
                                 key.SetValue("AllowBasic", 1);
                         }
                     }
