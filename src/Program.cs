@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using O365VoicemailExport.Lib;
 using O365VoicemailExport.Model;
-using PSCredential = System.Management.Automation.PSCredential;
 
 namespace O365VoicemailExport
 {

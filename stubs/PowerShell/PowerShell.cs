@@ -131,10 +131,6 @@ namespace System.Management.Automation
             Value = value;
         }
     }
-
-    public sealed class PSCredential
-    {
-    }
 }
 
 namespace System.Management.Automation.Language
